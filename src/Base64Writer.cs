@@ -205,6 +205,7 @@ namespace Repository
         }
         // newBuf starts at index 0, so the caller's offset must not be used with it.
         buffer = newBuf;
+        offset = 0;
         count = writeLength;
       }
 
