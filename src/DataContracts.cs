@@ -43,7 +43,7 @@ public class set_snapshot_dataSnapshot_data {
 
     private string model_idField;
 
-    private byte usage_countField;
+    private ushort usage_countField;
 
     public System.DateTime created {
         get {
@@ -81,7 +81,7 @@ public class set_snapshot_dataSnapshot_data {
         }
     }
 
-    public byte usage_count {
+    public ushort usage_count {
         get {
             return this.usage_countField;
         }

@@ -231,6 +231,8 @@ namespace Repository.Tests
             repo.SetLayoutID(layout, "p", Req, 1, new ulong[] { 5, 6 });
             RepoCache.FbParamList = new List<FB_Param> { Par("p", layout, "amount"), Par("p", "currency", "eur") };
             repo.SaveModelCache("p", Req, RepoCacheState.IdentifyRequest_LayoutDone, layout);
+            for (int read = 0; read < 300; read++)
+                repo.GetModelBlobs("p", Req, new[] { layout });
 
             repo.ExportData("p", Req, file);
             repo.ImportData("copy", Req, file);
