@@ -50,7 +50,7 @@ namespace Repository.Tests
         [Fact]
         public void BlobContainer_RefusesAnotherSeedAndUnknownTypes()
         {
-            byte[] wrapped = new BlobWrapper("seed", BlobContainerFormat.ENCRYPTED).WrapByteToByte(Data);
+            byte[] wrapped = new BlobWrapper("seed", BlobContainerFormat.COMPRESSED_ENCRYPTED).WrapByteToByte(Data);
             Assert.Equal(Data, new BlobWrapper("seed", BlobContainerFormat.AS_IS).UnwrapByteToByte(wrapped));
             Assert.Throws<IOException>(() => new BlobWrapper("other", BlobContainerFormat.ENCRYPTED).UnwrapByteToByte(wrapped));
             using (var container = new BlobContainer("seed"))
