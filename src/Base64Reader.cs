@@ -78,10 +78,11 @@ namespace Repository
       set
       {
         // Only a rewind to zero is supported, and it needs a seekable stream; the leftover decoded
-        // bytes are dropped so the next read starts fresh.
+        // bytes are dropped and the end is cleared so the next read starts fresh.
         if (value == 0)
         {
           strm.Position = position = 0;
+          isEOFReached = false;
           bytesLeftOffset = 0;
           bytesLeftCount = 0;
         }
@@ -112,6 +113,7 @@ namespace Repository
         offset += bytesToCopy;
         count -= bytesToCopy;
         res += bytesToCopy;
+        position += bytesToCopy;
         // The leftover bytes filled the caller's request, so nothing more is read from the source
         // this time.
         if (bytesToCopy < bytesLeftCount)
@@ -140,9 +142,10 @@ namespace Repository
       if (tr == null)
       {
         data = new byte[charsToRead];
-        // Stream.Read may return fewer chars than asked for; a count that is not a multiple of 4
-        // makes FromBase64CharArray throw.
+        // Stream.Read may return fewer chars than asked for, so it is called until the block is
+        // full or the stream ends; only the final block can be short.
         readChars = strm.Read(data, 0, charsToRead);
+        for (int n; readChars < charsToRead && (n = strm.Read(data, readChars, charsToRead - readChars)) > 0;) readChars += n;
         if (readChars > 0)
         {
           charReadBlock = System.Text.Encoding.ASCII.GetChars(data, 0, readChars);

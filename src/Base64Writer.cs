@@ -269,6 +269,8 @@ namespace Repository
 
     protected override void Dispose(bool disposing)
     {
+      // Bytes still buffered for the last group are written before the target is released.
+      FinalizeWithPaddingChars();
       dispose();
       base.Dispose(disposing);
     }

@@ -73,7 +73,7 @@ namespace Repository {
             int maxLen = Math.Min(maxLenToCheck + start, data.Length);
             for (int x = start; x < maxLen; x++) {
                 var c = data[x];
-                if (!((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= ':') || c == '+' || c == '/' || c == '=')) { return false; }
+                if (!((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '+' || c == '/' || c == '=')) { return false; }
             }
             return true;
         }
@@ -82,7 +82,7 @@ namespace Repository {
             int maxLen = Math.Min(maxLenToCheck + start, data.Length);
             for (int x = start; x < maxLen; x++) {
                 var c = data[x];
-                if (!((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= ':') || c == '+' || c == '/' || c == '=')) { return false; }
+                if (!((c >= 'A' && c <= 'Z') || (c >= 'a' && c <= 'z') || (c >= '0' && c <= '9') || c == '+' || c == '/' || c == '=')) { return false; }
             }
             return true;
         }
@@ -159,7 +159,7 @@ namespace Repository {
             int len = 0;
 
             buffer = buffer ?? new byte[bufferSize];
-            if (format == BlobContainerFormat.AS_IS && !asBase64Wrapped) {
+            if (format == BlobContainerFormat.AS_IS && !asBase64Wrapped && !(src is Stream) && typeof(TO) != typeof(Stream)) {
                 if (src is string) {
                     return typeof(TO) == typeof(string) ? (TO)(src as object) : (TO)((object)Encoding.UTF8.GetBytes(src as string));
                 } else {
@@ -256,7 +256,7 @@ namespace Repository {
                 output = outputStream;
 
                 if (src is Stream) {
-                    input = src as Stream;
+                    input = input_format.BASE64 ? new Base64Reader(src as Stream, false) : src as Stream;
                 } else {
                     input = input_format.BASE64
                         ? (src is string ? (Stream)new Base64Reader(src as string) : (Stream)new Base64Reader(src as byte[]))
@@ -309,7 +309,7 @@ namespace Repository {
 
         private ICryptoTransform GetEncryptor() { encr = encr ?? alg.CreateEncryptor(key, iv); return encr; }
         private ICryptoTransform GetDecryptor() { decr = decr ?? alg.CreateDecryptor(key, iv); return decr; }
-        public CryptoStream GetEncryptionStream(Stream output) { return new CryptoStream(output, GetEncryptor(), CryptoStreamMode.Write); }
+        public CryptoStream GetEncryptionStream(Stream output) { return new CryptoStream(output, GetEncryptor(), CryptoStreamMode.Write, true); }
         public CryptoStream GetDecryptionStream(Stream input) { return new CryptoStream(input, GetDecryptor(), CryptoStreamMode.Read); }
 
         public static bool IsGZip(byte[] blob) { return blob != null && blob.Length > 9 && blob[0] == 0x1F && blob[1] == 0x8B && blob[2] == 0x08; }

@@ -126,13 +126,13 @@ public class create_layouts {
 [System.Xml.Serialization.XmlTypeAttribute(AnonymousType = true)]
 public class create_layoutsLayout {
 
-    private byte layout_classField;
+    private ushort layout_classField;
 
     private string layout_idField;
 
     private ulong[] trigram_setField;
 
-    public byte layout_class {
+    public ushort layout_class {
         get {
             return this.layout_classField;
         }

@@ -13,8 +13,9 @@ namespace Repository {
 
     public GuidMap(params string[] guids) {
       map = new Dictionary<string, string>(guids.Length, StringComparer.OrdinalIgnoreCase);
-      // Listed originals map to the all-zero GUID text instead of a new GUID.
-      foreach (string guid in guids) map[guid] = Guid.Empty.ToString();
+      // Listed originals map to the all-zero GUID text instead of a new GUID; they are stored in
+      // the canonical form that the indexer looks up.
+      foreach (string guid in guids) map[Canonize(guid, guid)] = Guid.Empty.ToString();
     }
 
     public GuidMap(params Guid[] guids) {
@@ -64,9 +65,8 @@ namespace Repository {
     public bool ContainsOriginal(object guid) {
       string g = GuidToString(guid);
       if (g.Length < 32 || g.Length > 38) return false; //Simple pre-check
-      // The key is looked up as given, not canonized, so other text forms of a stored GUID are not
-      // found.
-      return map.ContainsKey(g);
+      // The key is canonized as the indexer stores it, so any text form of a stored GUID is found.
+      return map.ContainsKey(Canonize(g, g));
     }
 
     public string this[object guid] {

@@ -104,7 +104,10 @@ namespace Repository
                     // A relation matched in several chunks gets its counts added up, so three hits
                     // in one chunk and two in the next give FoundTriCount 5.
                     if (found.Keys.Contains(item.Relation))
+                    {
                         found[item.Relation] += item.Found;
+                        FadeLevel[item.Relation][1] = Math.Min(FadeLevel[item.Relation][1], item.MinIndex);
+                    }
                     else
                     {
                         found[item.Relation] = item.Found;
@@ -112,10 +115,11 @@ namespace Repository
                     }
                 }
             }
-            // Chunk results are merged per relation: Found is summed over chunks, while Total and
-            // MinIndex are taken from the first chunk that hit the relation, since neither depends
-            // on which trigrams matched. The final OrderByDescending/ThenBy re-sorts everything,
-            // so only MinIndex survives as a tie-breaker after Found and Total.
+            // Chunk results are merged per relation: Found is summed over chunks, Total is taken
+            // from the first chunk that hit the relation, since it does not depend on which
+            // trigrams matched, and MinIndex is the lowest over all chunks. The final
+            // OrderByDescending/ThenBy re-sorts everything, so only MinIndex survives as a
+            // tie-breaker after Found and Total.
             return (from f in found.Join(FadeLevel, f => f.Key, e => e.Key, (f, e) => new { Relation = f.Key, Found = f.Value, Total = e.Value[0], MinIndex = e.Value[1] })
                     orderby f.MinIndex, f.Found descending, f.Total
                     select new LayoutCandidateListElement { LayoutID = f.Relation.ToString().ToLower(), TotTriCount = (ushort)f.Total, FoundTriCount = (ushort)f.Found })

@@ -213,6 +213,7 @@ namespace Repository
             foreach (var o in GetTempBlobs(profileId, sessionId, requestId, new string[] { profileId, "FullText", }))
             {
                 IFormatter formatter = new System.Runtime.Serialization.Formatters.Binary.BinaryFormatter();
+                formatter.Binder = new RepoTools.MultiBlobBinder();
                 using (MemoryStream msPool = new MemoryStream(o.Value))
                 {
                     foreach (var de in (Dictionary<TmpDataType, byte[]>)formatter.Deserialize(msPool))
@@ -568,6 +569,7 @@ namespace Repository
         public void ImportData(string profileId, string requestId, string dataFileName)
         {
             trace.WriteFine("entering method ImportData");
+            bool profileWritten = false;
             try
             {
                 using (ProjectZipContainer zipContainer = new ProjectZipContainer(dataFileName, true))
@@ -578,6 +580,7 @@ namespace Repository
 
                     using (Stream profileStream = zipContainer.GetItemStream("profile"))
                         Storage.SetProfileBlob(profileId, requestId, MemoryBlocksStream.StreamToArray(profileStream));
+                    profileWritten = true;
 
                     XmlDocument xdProfileInfo = new XmlDocument();
                     using (Stream chunkInfoStream = zipContainer.GetItemStream("info"))
@@ -624,8 +627,9 @@ namespace Repository
                 var wrappingExceptionMsg =
                     $"Error importing data from file '{dataFileName}' into profile with id '{profileId}'.";
                 trace.WriteError(wrappingExceptionMsg, ex);
-                // Cleanup/undo profile data.
-                Storage.DeleteProfileBlob(profileId, requestId);
+                // Cleanup/undo profile data, once this import has written the profile.
+                if (profileWritten)
+                    Storage.DeleteProfileBlob(profileId, requestId);
                 throw new Exception(wrappingExceptionMsg, ex);
             }
             trace.WriteFine("leaving method ImportData");

@@ -42,6 +42,8 @@ namespace Repository
                 // The query is enumerated again for every chunk, so 250 items with chunkSize 100
                 // give chunks of 100, 100 and 50.
                 var chunk = query.Skip(index).Take(chunkSize).ToList();
+                // An empty chunk (the source shrank, or chunkSize is 0) would never move index on.
+                if (chunk.Count == 0) break;
                 doThis(chunk);
                 index += chunk.Count;
             }

@@ -90,13 +90,13 @@ namespace Repository
 
             try
             {
-                // A blob that cannot be unwrapped or deserialized is treated as an empty list
-                // instead of failing the call.
+                // A blob that cannot be unwrapped or deserialized fails the call and is left as it
+                // is, so stored parameters are never overwritten.
                 existing = (el.Value == null) ? new List<FB_Param>() : BlobToList<FB_Param>(el.Value, DataSeed);
             }
-            catch
+            catch (Exception e)
             {
-                existing = new List<FB_Param>();
+                throw new IOException("RepoTools.AddParList: Failed to read the stored parameters. Wrong data seed? ", e);
             }
 
             List<FB_Param> toAdd = ((parsToAppend == null) || (parsToAppend.Count == 0)) ? new List<FB_Param>() : new List<FB_Param>(parsToAppend);
@@ -109,10 +109,9 @@ namespace Repository
             if (toAdd.Count > 0)
             {
                 existing.AddRange(toAdd);
-                // Only toAdd is packed into el.Value, not the merged list, so the stored blob
-                // holds just the new items while the returned list holds old and new. With nothing
-                // to add, el.Value is left untouched.
-                el.Value = ListToBlob<FB_Param>(toAdd, true, DataSeed);
+                // The merged list is packed into el.Value, so the stored blob holds old and new
+                // items, as the returned list does. With nothing to add, el.Value is left untouched.
+                el.Value = ListToBlob<FB_Param>(existing, true, DataSeed);
             }
 
             return existing;
@@ -274,7 +273,7 @@ namespace Repository
         /// <summary>
         /// Only lets the types of a multi blob dictionary pass deserialization.
         /// </summary>
-        private sealed class MultiBlobBinder : SerializationBinder
+        internal sealed class MultiBlobBinder : SerializationBinder
         {
             private static readonly string[] AllowedGenericTypes =
             {

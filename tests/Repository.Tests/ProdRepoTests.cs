@@ -4,6 +4,8 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Runtime.Serialization;
+using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
 using ContSelfAdapt;
 using IES.Base;
@@ -196,6 +198,12 @@ namespace Repository.Tests
 
             repo.SetTempBlobs("p", "session", Req, new ITempBlobElement[] { new TempBlobElement { Key = "raw", Value = new byte[] { 9, 8 } } });
             Assert.Equal(new byte[] { 9, 8 }, repo.GetTempBlobs("p", "session", Req, new[] { "raw" }).Single().Value);
+            using (var foreign = new MemoryStream())
+            {
+                new BinaryFormatter().Serialize(foreign, new Dictionary<TmpDataType, string> { { (TmpDataType)3, "log" } });
+                repo.SetTempBlobs("p", "session", Req, new ITempBlobElement[] { new TempBlobElement { Key = "p", Value = foreign.ToArray() } });
+            }
+            Assert.Throws<SerializationException>(() => repo.GetTemp("p", "session", Req));
 
             repo.DeleteTemp("session", "p", Req);
             Assert.Empty(repo.GetTemp("p", "session", Req));
@@ -255,6 +263,9 @@ namespace Repository.Tests
                 profile.WriteByte(1);
             Assert.Throws<Exception>(() => repo.ImportData("p", Req, file));
             Assert.Empty(repo.GetAllProfileIds(Req));
+            repo.SetProfileBlob("kept", Req, new byte[] { 7 });
+            Assert.Throws<Exception>(() => repo.ImportData("kept", Req, file));
+            Assert.Equal(new byte[] { 7 }, repo.GetProfileBlob("kept", Req));
 
             using (var zip = new ProjectZipContainer(file, false))
             {
@@ -264,7 +275,7 @@ namespace Repository.Tests
             }
             var refused = Assert.Throws<Exception>(() => repo.ImportData("p", Req, file));
             Assert.IsType<FormatException>(refused.InnerException);
-            Assert.Empty(repo.GetAllProfileIds(Req));
+            Assert.Equal(new[] { "kept" }, repo.GetAllProfileIds(Req));
             File.Delete(file);
         }
 

@@ -5,6 +5,7 @@ using System.Linq;
 using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 using System.Text;
+using System.Threading.Tasks;
 using ContSelfAdapt;
 using Xunit;
 
@@ -58,6 +59,23 @@ namespace Repository.Tests
         }
 
         [Fact]
+        public void BlobContainer_WrapsIntoAndUnwrapsFromStreams()
+        {
+            using (var container = new BlobContainer("seed"))
+            using (var target = new MemoryStream())
+            {
+                container.Wrap<byte[], Stream>(Data, BlobContainerFormat.COMPRESSED_ENCRYPTED, false, target);
+                target.Position = 0;
+                Assert.Equal(Data, container.Unwrap<Stream, byte[]>(target));
+
+                using (var base64 = new MemoryStream(container.Wrap<byte[], byte[]>(Data)))
+                    Assert.Equal(Data, container.Unwrap<Stream, byte[]>(base64));
+                using (var plain = new MemoryStream(Data))
+                    Assert.Equal(Data, container.Wrap<Stream, byte[]>(plain, BlobContainerFormat.AS_IS, false));
+            }
+        }
+
+        [Fact]
         public void Base64WriterAndReader_KeepTheBytesWhateverSizesSplitTheGroups()
         {
             foreach (int size in new[] { 1, 2, 4, 5, 7 })
@@ -74,6 +92,24 @@ namespace Repository.Tests
                     for (int n; (n = reader.Read(buffer, 3, size)) > 0;)
                         read.AddRange(buffer.Skip(3).Take(n));
                 Assert.Equal(Data.Take(100), read);
+            }
+        }
+
+        [Fact]
+        public void Base64WriterAndReader_EndTheLastGroupOnDisposeAndReadAgainAfterARewind()
+        {
+            var text = new StringBuilder();
+            using (var writer = new Base64Writer(text))
+                writer.Write(Data, 0, 4);
+            Assert.Equal(Convert.ToBase64String(Data, 0, 4), text.ToString());
+
+            var buffer = new byte[8];
+            using (var reader = new Base64Reader(Encoding.ASCII.GetBytes(text.ToString())))
+            {
+                Assert.Equal(4, reader.Read(buffer, 0, 8));
+                Assert.Equal(0, reader.Read(buffer, 0, 8));
+                reader.Position = 0;
+                Assert.Equal(4, reader.Read(buffer, 0, 8));
             }
         }
 
@@ -106,11 +142,12 @@ namespace Repository.Tests
             var model = new ModelBlobElement { Value = RepoTools.ListToBlob(Pars(1, 2), true, "seed") };
             var all = RepoTools.AddParList(model, Pars(2, 3), true, "seed");
             Assert.Equal(new[] { 1, 2, 3 }, all.Select(p => p.O_Id));
-            Assert.Equal(new[] { 3 }, RepoTools.ExtractParList(model, "seed").Select(p => p.O_Id));
+            Assert.Equal(new[] { 1, 2, 3 }, RepoTools.ExtractParList(model, "seed").Select(p => p.O_Id));
 
-            Assert.Equal(new[] { 3, 2, 3 }, RepoTools.AddParList(model, Pars(2, 3), false, "seed").Select(p => p.O_Id));
+            Assert.Equal(new[] { 1, 2, 3, 2, 3 }, RepoTools.AddParList(model, Pars(2, 3), false, "seed").Select(p => p.O_Id));
             var broken = new ModelBlobElement { Value = new byte[] { 1, 2, 3 } };
-            Assert.Equal(new[] { 4 }, RepoTools.AddParList(broken, Pars(4), true, "seed").Select(p => p.O_Id));
+            Assert.Throws<IOException>(() => RepoTools.AddParList(broken, Pars(4), true, "seed"));
+            Assert.Equal(new byte[] { 1, 2, 3 }, broken.Value);
         }
 
         [Fact]
@@ -151,6 +188,7 @@ namespace Repository.Tests
             Assert.Equal(new[] { "fixed" }, map.DestinationGuids);
 
             Assert.Equal(Guid.Empty.ToString(), new GuidMap(original.ToString()).DestinationGuids.Single());
+            Assert.Equal(Guid.Empty.ToString(), new GuidMap("{" + original.ToString().ToUpper() + "}")[original]);
             Assert.False(GuidMap.IsValidGuid(Guid.Empty));
             Assert.Equal("x", GuidMap.Canonize("not a guid", "x"));
         }
@@ -171,6 +209,7 @@ namespace Repository.Tests
             int sum = 0;
             Enumerable.Range(1, 10).ForEachChunked(i => sum += i, 3);
             Assert.Equal(55, sum);
+            Assert.True(Task.Run(() => Enumerable.Range(0, 5).ForEachChunk(chunk => { }, 0)).Wait(10000));
         }
 
         [Fact]
