@@ -280,7 +280,7 @@ namespace Repository {
                         }
                     }
                 } else if (src_format == BlobContainerFormat.COMPRESSED) {
-                    using (System.IO.Compression.GZipStream zipStream = new System.IO.Compression.GZipStream(input, CompressionMode.Decompress)) {
+                    using (System.IO.Compression.GZipStream zipStream = new System.IO.Compression.GZipStream(input, CompressionMode.Decompress, true)) {
                         while ((len = zipStream.Read(buffer, 0, bufferSize)) > 0) {
                             output.Write(buffer, 0, len);
                         }
@@ -310,7 +310,7 @@ namespace Repository {
         private ICryptoTransform GetEncryptor() { encr = encr ?? alg.CreateEncryptor(key, iv); return encr; }
         private ICryptoTransform GetDecryptor() { decr = decr ?? alg.CreateDecryptor(key, iv); return decr; }
         public CryptoStream GetEncryptionStream(Stream output) { return new CryptoStream(output, GetEncryptor(), CryptoStreamMode.Write, true); }
-        public CryptoStream GetDecryptionStream(Stream input) { return new CryptoStream(input, GetDecryptor(), CryptoStreamMode.Read); }
+        public CryptoStream GetDecryptionStream(Stream input) { return new CryptoStream(input, GetDecryptor(), CryptoStreamMode.Read, true); }
 
         public static bool IsGZip(byte[] blob) { return blob != null && blob.Length > 9 && blob[0] == 0x1F && blob[1] == 0x8B && blob[2] == 0x08; }
         public static bool IsGZipBase64<FROM>(FROM blobGzB64) where FROM : class { return blobGzB64 is string ? (blobGzB64 as string).StartsWith("H4sI") : dataStartsWith(blobGzB64 as byte[], GZBASE64_BM); }

@@ -67,6 +67,7 @@ namespace Repository.Tests
                 container.Wrap<byte[], Stream>(Data, BlobContainerFormat.COMPRESSED_ENCRYPTED, false, target);
                 target.Position = 0;
                 Assert.Equal(Data, container.Unwrap<Stream, byte[]>(target));
+                Assert.True(target.CanRead);
 
                 using (var base64 = new MemoryStream(container.Wrap<byte[], byte[]>(Data)))
                     Assert.Equal(Data, container.Unwrap<Stream, byte[]>(base64));
