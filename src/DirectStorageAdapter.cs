@@ -87,12 +87,12 @@ namespace Repository
             Dictionary<string, byte[]> results = DirectStorageManager.GetTempData(subscriptionId, sessionId, new List<string>(blobSelectors));
             foreach (var item in results)
             {
-                TempBlobElement tempBlobElelemt = new TempBlobElement
+                TempBlobElement tempBlobElement = new TempBlobElement
                 {
                     Key = item.Key,
                     Value = this.Wrapper.UnwrapByteToByte(item.Value, false)
                 };
-                resultBlobs.Add(tempBlobElelemt);
+                resultBlobs.Add(tempBlobElement);
             }
             return resultBlobs.ToArray();
         }

@@ -487,16 +487,16 @@ namespace Repository
     /// <param name="layoutIds">An array of layout ids of the layours to fetch.</param>
     public string GetLayoutsAsXml(string profileId, string requestId, string[] layoutIds)
     {
-      var set_layout = new get_layouts { profile_id = profileId };
+      var get_layouts = new get_layouts { profile_id = profileId };
       var layoutSet = new CollectionLayout();
       foreach (var layoutId in layoutIds)
       {
         layoutSet.Add(layoutId);
       }
 
-      set_layout.layout_id_set = layoutSet;
+      get_layouts.layout_id_set = layoutSet;
 
-      RepositoryRequestSet repositoryParamSet = new RepositoryRequestSet { get_layouts = set_layout };
+      RepositoryRequestSet repositoryParamSet = new RepositoryRequestSet { get_layouts = get_layouts };
       string msg = ExecuteStorageAction("get_layouts", requestId, repositoryParamSet);
 
       return msg;
