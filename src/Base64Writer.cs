@@ -118,9 +118,9 @@ namespace Repository
           }
           else oct3 = bytes[start++];
         }
-        byte oct1t64octet1 = (byte)((int)oct1 >> 2);
-        byte oct1t64octet2 = (byte)((((int)oct1 & 3) << 4) | (oct2 >> 4));
-        byte oct1t64octet3 = (byte)((((int)oct2 & 15) << 2) | (oct3 >> 6));
+        byte oct1t64octet1 = (byte)(oct1 >> 2);
+        byte oct1t64octet2 = (byte)(((oct1 & 3) << 4) | (oct2 >> 4));
+        byte oct1t64octet3 = (byte)(((oct2 & 15) << 2) | (oct3 >> 6));
         byte oct1t64octet4 = (byte)(oct3 & 63);
         res[pos++] = base64map[oct1t64octet1];
         res[pos++] = base64map[oct1t64octet2];

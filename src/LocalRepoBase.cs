@@ -228,9 +228,9 @@ namespace Repository
                                                          p.IsCharParam == isCharParam && p.Conf == 0x01
                     ).ToArray();
 
-            if (((FB_Param[])(s)).Length != 0)
+            if (s.Length != 0)
             {
-                par = (FB_Param)(s[0]);
+                par = s[0];
                 alreadyExisting = true;
             }
             else

@@ -107,7 +107,7 @@ namespace Repository
             {
                 foreach (var bl in rmbs)
                 {
-                    var searchKeyList = RepoTools.ExtractParList((ModelBlobElement)bl, DataSeed);
+                    var searchKeyList = RepoTools.ExtractParList(bl, DataSeed);
                     RepoCache.FbParamList.AddRange(searchKeyList);
                 }
             }
@@ -485,7 +485,7 @@ namespace Repository
                 HashSet<string> hsModelIdsInChunk = new HashSet<string>();
                 foreach (XmlNode xmlNode in xdSnapshots.SelectNodes("//snapshot_info"))
                 {
-                    string modelId = (xmlNode.SelectSingleNode("model_id") as XmlNode).InnerText;
+                    string modelId = xmlNode.SelectSingleNode("model_id").InnerText;
                     if (!modelId.StartsWith("GLO", StringComparison.OrdinalIgnoreCase))
                     {
                         string normalizedModelId = modelId.Replace("-", "");
@@ -496,7 +496,7 @@ namespace Repository
                     if (!Guid.TryParse(modelId, out g))
                         wGuidModelsNumber++;
                     allModelsNumber++;
-                    int modelSize = int.Parse((xmlNode.SelectSingleNode("model_size") as XmlNode).InnerText);
+                    int modelSize = int.Parse(xmlNode.SelectSingleNode("model_size").InnerText);
                     modelInChunkSize += modelSize;
                     if (modelInChunkSize >= MaximumChunkSize || hsModelIdsInChunk.Count >= MaximumNoOfModels)
                     {
