@@ -147,7 +147,7 @@ namespace Repository
                 LayoutID = x.LayoutID,
                 FoundTriCount = x.FoundTriCount,
                 TotTriCount = x.TotTriCount
-            }).ToList<ILayoutCandidateListElement>().ToArray();
+            }).ToArray<ILayoutCandidateListElement>();
         }
 
         public string GetLayoutsAsXml(string profileId, string requestId, string[] layoutIds)
@@ -271,7 +271,7 @@ namespace Repository
                     LayoutClass = Convert.ToUInt16(l.LayoutClass),
                     LayoutID = l.LayoutID,
                     TrigramSet = l.Trigrams.ToArray()
-                }).ToList().ToArray();
+                }).ToArray();
             return r;
         }
 

@@ -478,7 +478,6 @@ namespace Repository
 
                 const int MaximumNoOfModels = 64;
                 const int MaximumChunkSize = 16 * 1024 * 1024;
-                long allModelsNumber = 0, wGuidModelsNumber = 0;
                 int modelInChunkSize = 0;
                 int chunkNo = 0;
                 HashSet<string> hsLayoutIdsInChunk = new HashSet<string>();
@@ -492,10 +491,6 @@ namespace Repository
                         hsLayoutIdsInChunk.Add(normalizedModelId);
                     }
                     hsModelIdsInChunk.Add(modelId);
-                    Guid g;
-                    if (!Guid.TryParse(modelId, out g))
-                        wGuidModelsNumber++;
-                    allModelsNumber++;
                     int modelSize = int.Parse(xmlNode.SelectSingleNode("model_size").InnerText);
                     modelInChunkSize += modelSize;
                     if (modelInChunkSize >= MaximumChunkSize || hsModelIdsInChunk.Count >= MaximumNoOfModels)

@@ -85,8 +85,6 @@ namespace Repository
         this.Connection.route = Path.Combine(this.Connection.base_route, actionId, this.Connection.subscription_id).Replace(@"\", @"/");
       }
 
-      string message = "Call: " + actionId;
-
       return httpClient.SendParamSetRepository(this.Connection, repositoryParamSet);
     }
 
@@ -652,7 +650,7 @@ namespace Repository
         LayoutClass = l.layout_class,
         LayoutID = l.layout_id,
         TrigramSet = l.trigram_set.ToArray()
-      }).ToArray().ToArray();
+      }).ToArray();
 
       return result;
     }
